@@ -133,6 +133,7 @@ namespace SilentClickOnceInstaller
             // et à la fin du téléchargement de l'application
             iphm.DownloadProgressChanged += new EventHandler<DownloadProgressChangedEventArgs>(iphm_DownloadProgressChanged);
             iphm.DownloadApplicationCompleted += new EventHandler<DownloadApplicationCompletedEventArgs>(iphm_DownloadApplicationCompleted);
+            iphm.DownloadProgressChanged += ProgressChangedEventHandler;
             try
             {
                 _session.Log("Downloading application...");
@@ -209,10 +210,10 @@ namespace SilentClickOnceInstaller
                 // download size.
                 decimal downloadSizeDecimal = e.TotalBytesToDownload;
                 Microsoft.Deployment.WindowsInstaller.Record messageRecord = new Microsoft.Deployment.WindowsInstaller.Record(4);
-                messageRecord[0] = "0";
-                messageRecord[1] = downloadSizeDecimal.ToString();
-                messageRecord[2] = "0";
+                messageRecord[1] = "0";
+                messageRecord[2] = downloadSizeDecimal.ToString();
                 messageRecord[3] = "0";
+                messageRecord[4] = "0";
                 _session.Message(InstallMessage.Progress, messageRecord);
                 // Changing the total resets the bar but keeps downloadedSize, so the next
                 // increment is still taken from the bytes already reported.
@@ -298,7 +299,7 @@ namespace SilentClickOnceInstaller
             files = System.IO.Directory.GetFiles(path, "DiagAM.exe", System.IO.SearchOption.AllDirectories);
             if (files.Length == 0) return string.Empty;
             //Clean the path of exe to keep just folder path.
-            var newpath = files[0].Remove(files[0].LastIndexOf('\\'));
+            var newpath = System.IO.Path.GetDirectoryName(files[0]);
             return newpath;
         }
         private void registerIcon()

@@ -15,13 +15,13 @@ namespace SilentClickOnceInstaller {
             // so this session does not close the handle the setup package still owns.
             Session s = Session.FromHandle(new IntPtr(Int32.Parse(hndl)), false);
             s.Log("Installer started with hndl {0}", hndl);
-            waitHandle = new AutoResetEvent(false);
+            SilentInstaller.waitHandle = new AutoResetEvent(false);
             i = new Installer(s);
             i.InstallApplication("https://app.vendor.example/DiagAM/DiagAM.application");
-            // Blocks until other code sets waitHandle; OverallResult must be assigned before that
-            // signal, or the default value is returned.
-            waitHandle.WaitOne();
-            return (int) OverallResult;
+            // Blocks until the installer sets SilentInstaller.waitHandle, after it has assigned
+            // SilentInstaller.OverallResult.
+            SilentInstaller.waitHandle.WaitOne();
+            return (int) SilentInstaller.OverallResult;
         }
     }
 }

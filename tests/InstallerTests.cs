@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Deployment.Application;
 using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Win32;
 using SilentClickOnceInstaller;
@@ -12,6 +13,7 @@ using MsiInstaller = Microsoft.Deployment.WindowsInstaller.Installer;
 public class InstallerTests : IDisposable
 {
     const string Uninstall = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\";
+    const string DiagAM = "https://app.vendor.example/DiagAM/DiagAM.application";
     static readonly string Deployment = new Uri(Path.GetFullPath(Path.Combine(
         Path.GetDirectoryName(typeof(InstallerTests).Assembly.Location), "../../../../stubs/deployment/"))).AbsoluteUri;
     readonly string dir = Path.Combine(Path.GetTempPath(), "installer-tests-" + Guid.NewGuid().ToString("N"));
@@ -57,6 +59,13 @@ public class InstallerTests : IDisposable
     }
 
     [Fact]
+    public void InstallsDiagAMThroughTheOtherEntry()
+    {
+        Assert.Equal(0, Run(silentInstaller.Installer));
+        Assert.True(File.Exists(Path.Combine(dir, "appdata", "Apps", "2.0", "DiagAM", "DiagAM.exe")));
+    }
+
+    [Fact]
     public void AnUnreachableDeploymentFails()
     {
         Environment.SetEnvironmentVariable("DEPLOYMENT_SERVER", new Uri(dir + "/").AbsoluteUri);
@@ -78,7 +87,7 @@ public class InstallerTests : IDisposable
     }
 
     [Fact]
-    public void SetsTheAddRemoveProgramsIconAndPublisher()
+    public void SetsTheAddRemoveProgramsIconPublisherAndInstallDir()
     {
         Assert.Equal(0, Run(SilentInstaller.Installer));
         string icon = Path.Combine(dir, "temp", "SetupIcon.ico");
@@ -88,5 +97,41 @@ public class InstallerTests : IDisposable
             Assert.Equal(icon, entry.GetValue("DisplayIcon"));
             Assert.Equal("Example Health Group", entry.GetValue("Publisher"));
         }
+        using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\GIE BELVARA VITALE\DiagAM"))
+            Assert.Equal(Path.Combine(dir, "appdata", "Apps", "2.0", "client"), ((string)key.GetValue("InstallDir")).Replace('\\', '/'));
+    }
+
+    [Fact]
+    public void ForwardsTheDownloadProgressAtMostEvery500ms()
+    {
+        DownloadProgressChangedEventArgs last = null;
+        var installer = new SilentClickOnceInstaller.Installer(session) { ProgressChangedEventHandler = (sender, e) => last = e };
+        SilentInstaller.waitHandle = new AutoResetEvent(false);
+        installer.InstallApplication(DiagAM);
+        Assert.True(SilentInstaller.waitHandle.WaitOne(30000));
+        Assert.Equal(10000, installer.downloadSize);
+        Assert.Equal(10000, last.BytesDownloaded);
+        Assert.Equal(10000, last.TotalBytesToDownload);
+        // The chunks arrive within 500 ms: only the first one moves the bar.
+        Assert.InRange(installer.downloadedSize, 1, 9999);
+        Assert.Contains("Progress: 0 of 10000", Log());
+        Assert.Contains("Progress: " + installer.downloadedSize + " of 10000", Log());
+    }
+
+    [Fact]
+    public void CancelStopsTheDownloadAndReturnsUserExit()
+    {
+        var installer = new SilentClickOnceInstaller.Installer(session);
+        var resultRead = new ManualResetEvent(false);
+        installer.ProgressChangedEventHandler = (sender, e) => { installer.CancelInstallation(); resultRead.WaitOne(30000); };
+        SilentInstaller.waitHandle = new AutoResetEvent(false);
+        installer.InstallApplication(DiagAM);
+        Assert.True(SilentInstaller.waitHandle.WaitOne(30000));
+        ActionResult result = SilentInstaller.OverallResult;
+        resultRead.Set();
+        Assert.Equal(ActionResult.UserExit, result);
+        Assert.True(SilentInstaller.waitHandle.WaitOne(30000));
+        Assert.Contains("Could not download and install application. Error: The operation was cancelled.", Log());
+        Assert.Null(Registry.CurrentUser.OpenSubKey(Uninstall + "DiagAM"));
     }
 }
