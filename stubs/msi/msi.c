@@ -138,7 +138,7 @@ int32_t MsiProcessMessage(int32_t session, uint32_t type, int32_t record)
 uint32_t MsiCloseHandle(int32_t h)
 {
     pthread_mutex_lock(&lock);
-    handle_t *e = get(h, 0) ? get(h, 0) : get(h, 1);
+    handle_t *e = h > 0 && h < MAX_HANDLES && handles[h].used ? &handles[h] : NULL;
     if (e && e->fields) {
         for (uint32_t i = 0; i <= e->count; i++) free(e->fields[i]);
         free(e->fields);
