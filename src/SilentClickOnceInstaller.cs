@@ -258,27 +258,31 @@ namespace SilentClickOnceInstaller
                     if (!System.IO.File.Exists(iconPath)) { _session.Log(" Aucune icone trouvée."); return; }
 
                     //set icon
-                    RegistryKey installedUnder64Node = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall");
-                    //recherche dans les regedit == recherche folder
-                    var MsiApp = installedUnder64Node.GetSubKeyNames();
-                    for (var i = 0; i < MsiApp.Length; i++)
+                    using (RegistryKey installedUnder64Node = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
                     {
-                        var subkey = installedUnder64Node.OpenSubKey(MsiApp[i], true);
-                        var displaynamekey = subkey.GetValue("DisplayName");
-                        // Only the first entry whose display name contains this text is changed.
-                        if (displaynamekey != null && displaynamekey.ToString().Contains("DiagAM 2.0"))
+                        //recherche dans les regedit == recherche folder
+                        var MsiApp = installedUnder64Node.GetSubKeyNames();
+                        for (var i = 0; i < MsiApp.Length; i++)
                         {
-                            _session.Log("Client ] - L'icone est modifié avec succes");
-                            subkey.SetValue("DisplayIcon", iconPath);
-                            subkey.SetValue("Publisher", "Example Health Group");
-                            break;
+                            using (var subkey = installedUnder64Node.OpenSubKey(MsiApp[i], true))
+                            {
+                                var displaynamekey = subkey.GetValue("DisplayName");
+                                // Only the first entry whose display name contains this text is changed.
+                                if (displaynamekey != null && displaynamekey.ToString().Contains("DiagAM 2.0"))
+                                {
+                                    _session.Log("Client ] - L'icone est modifié avec succes");
+                                    subkey.SetValue("DisplayIcon", iconPath);
+                                    subkey.SetValue("Publisher", "Example Health Group");
+                                    break;
+                                }
+                            }
                         }
                     }
 
                     // Written under the machine hive, so it needs the installer's rights; if the
                     // executable is not found an empty string is stored.
-                    RegistryKey softwareKey = Registry.LocalMachine.CreateSubKey(@"Software\GIE BELVARA VITALE\DiagAM");
-                    softwareKey.SetValue("InstallDir", FindDiagAmFolder());
+                    using (RegistryKey softwareKey = Registry.LocalMachine.CreateSubKey(@"Software\GIE BELVARA VITALE\DiagAM"))
+                        softwareKey.SetValue("InstallDir", FindDiagAmFolder());
                 }
                 catch (Exception ex)
                 {
