@@ -183,12 +183,12 @@ namespace SilentClickOnceInstaller
         private void iphm_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             DateTime now = System.DateTime.Now;
-            _session.Log("+++ " + lastUpdate.AddMilliseconds((double)(500)).Second + ":" + lastUpdate.AddMilliseconds((double)(500)).Millisecond);
+            _session.Log("+++ " + lastUpdate.AddMilliseconds(500).Second + ":" + lastUpdate.AddMilliseconds(500).Millisecond);
             _session.Log("+++ " + now);
             // Progress is forwarded at most once every 500 ms; events arriving sooner than that
             // after the last forwarded one are dropped, and lastUpdate starts at DateTime.MinValue
             // so the first event always passes.
-            if (lastUpdate.AddMilliseconds((double)(500)).CompareTo(now) > 0)
+            if (lastUpdate.AddMilliseconds(500).CompareTo(now) > 0)
             {
                 _session.Log("SKIP Updating status bar: " + e.BytesDownloaded + " - " + downloadedSize);
                 return;
@@ -208,17 +208,16 @@ namespace SilentClickOnceInstaller
                 // A progress record whose first field is 0 resets the progress bar and sets its
                 // total ticks to the new size, so later increments are measured against the
                 // download size.
-                decimal downloadSizeDecimal = e.TotalBytesToDownload;
-                Microsoft.Deployment.WindowsInstaller.Record messageRecord = new Microsoft.Deployment.WindowsInstaller.Record(4);
+                Record messageRecord = new Record(4);
                 messageRecord[1] = "0";
-                messageRecord[2] = downloadSizeDecimal.ToString();
+                messageRecord[2] = e.TotalBytesToDownload.ToString();
                 messageRecord[3] = "0";
                 messageRecord[4] = "0";
                 _session.Message(InstallMessage.Progress, messageRecord);
                 // Changing the total resets the bar but keeps downloadedSize, so the next
                 // increment is still taken from the bytes already reported.
                 this.downloadSize = e.TotalBytesToDownload;
-                _session.Log("Reset Size Download to " + downloadSizeDecimal);
+                _session.Log("Reset Size Download to " + e.TotalBytesToDownload);
             }
 
             // The setup's progress bar takes increments, not totals, so only the bytes added since
@@ -286,7 +285,7 @@ namespace SilentClickOnceInstaller
                 }
                 catch (Exception ex)
                 {
-                    _session.Log(" Nous ne pouvons pas configurer correctement les icônes de l'application. Veuillez informer votre fournisseur de logiciel de cette erreur. \r \n" + ex.Message.ToString());
+                    _session.Log(" Nous ne pouvons pas configurer correctement les icônes de l'application. Veuillez informer votre fournisseur de logiciel de cette erreur. \r \n" + ex.Message);
                 }
             }
             catch (Exception ex)
@@ -297,14 +296,12 @@ namespace SilentClickOnceInstaller
         private static String FindDiagAmFolder()
         {
             var path = Environment.GetEnvironmentVariable("LocalAppData") + "\\Apps\\2.0";
-            String[] files = null;
             // Searches recursively below the per-user deployment cache and takes the first match
             // found.
-            files = System.IO.Directory.GetFiles(path, "DiagAM.exe", System.IO.SearchOption.AllDirectories);
+            String[] files = System.IO.Directory.GetFiles(path, "DiagAM.exe", System.IO.SearchOption.AllDirectories);
             if (files.Length == 0) return string.Empty;
             //Clean the path of exe to keep just folder path.
-            var newpath = System.IO.Path.GetDirectoryName(files[0]);
-            return newpath;
+            return System.IO.Path.GetDirectoryName(files[0]);
         }
         private void registerIcon()
         {
