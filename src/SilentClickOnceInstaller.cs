@@ -257,17 +257,17 @@ namespace SilentClickOnceInstaller
                     if (!System.IO.File.Exists(iconPath)) { _session.Log(" Aucune icone trouvée."); return; }
 
                     //set icon
-                    using (RegistryKey installedUnder64Node = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
+                    using (RegistryKey uninstallKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
                     {
                         //recherche dans les regedit == recherche folder
-                        var MsiApp = installedUnder64Node.GetSubKeyNames();
-                        for (var i = 0; i < MsiApp.Length; i++)
+                        var subKeyNames = uninstallKey.GetSubKeyNames();
+                        for (var i = 0; i < subKeyNames.Length; i++)
                         {
-                            using (var subkey = installedUnder64Node.OpenSubKey(MsiApp[i], true))
+                            using (var subkey = uninstallKey.OpenSubKey(subKeyNames[i], true))
                             {
-                                var displaynamekey = subkey.GetValue("DisplayName");
+                                var displayName = subkey.GetValue("DisplayName");
                                 // Only the first entry whose display name contains this text is changed.
-                                if (displaynamekey != null && displaynamekey.ToString().Contains("DiagAM 2.0"))
+                                if (displayName != null && displayName.ToString().Contains("DiagAM 2.0"))
                                 {
                                     _session.Log("Client ] - L'icone est modifié avec succes");
                                     subkey.SetValue("DisplayIcon", iconPath);
@@ -305,12 +305,12 @@ namespace SilentClickOnceInstaller
         }
         private void registerIcon()
         {
-            var setupIconFacture = Resource.SetupIcon;
+            var setupIcon = Resource.SetupIcon;
 
             // FileMode.Create overwrites an icon left by an earlier run.
             using (FileStream fileSetupIcon = new FileStream(System.IO.Path.Combine(new System.IO.DirectoryInfo(Environment.GetEnvironmentVariable("temp")).FullName, @"SetupIcon.ico"), FileMode.Create))
             {
-                setupIconFacture.Save(fileSetupIcon);
+                setupIcon.Save(fileSetupIcon);
             }
         }
     }
